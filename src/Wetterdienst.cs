@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -26,7 +27,7 @@ namespace ValbeNia
                 // "0.####" rounds to at most four decimals and drops trailing zeros, e.g.
                 // 52.520008 becomes "52.52".
                 string url = string.Format(Inv,
-                    "https://api.brightsky.dev/current_weather?lat={0:0.####}&lon={1:0.####}", breite, laenge);
+                    "{2}/current_weather?lat={0:0.####}&lon={1:0.####}", breite, laenge, Basis("BrightSky", "https://api.brightsky.dev"));
                 string json = Laden(url);
                 string condition = Feld(json, "condition");
                 string icon = Feld(json, "icon");
@@ -73,7 +74,7 @@ namespace ValbeNia
             {
                 // With limit=1, the first lat, lon and display_name in the text belong to the
                 // single result.
-                string url = "https://nominatim.openstreetmap.org/search?format=json&limit=1&country=de&postalcode=" + Uri.EscapeDataString(plz.Trim());
+                string url = Basis("Nominatim", "https://nominatim.openstreetmap.org") + "/search?format=json&limit=1&country=de&postalcode=" + Uri.EscapeDataString(plz.Trim());
                 string json = Laden(url);
                 string latS = Feld(json, "lat");
                 string lonS = Feld(json, "lon");
@@ -106,6 +107,12 @@ namespace ValbeNia
             }
             // If every piece was skipped, the full name is returned.
             return name;
+        }
+
+        // Basisadresse aus den appSettings der .scr-Konfiguration, ohne Eintrag die des echten Dienstes.
+        private static string Basis(string schluessel, string standard)
+        {
+            return ConfigurationManager.AppSettings[schluessel] ?? standard;
         }
 
         private static string Laden(string url)
