@@ -26,7 +26,6 @@ static int attribute(long hwnd, XWindowAttributes *a)
 }
 
 int SetDllDirectoryW(const void *path) { (void)path; return 1; }
-int SetDllDirectory(const void *path) { (void)path; return 1; }
 
 int IsWindow(long hwnd) { XWindowAttributes a; return attribute(hwnd, &a); }
 

@@ -35,7 +35,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             e.Graphics.Clear(DefaultBackgroundColor);
             if (CoreWebView2 != null && CoreWebView2.Source != null)
-                TextRenderer.DrawText(e.Graphics, CoreWebView2.Source, Font, new Point(4, 4), Color.Gray);
+                TextRenderer.DrawText(e.Graphics, CoreWebView2.Source, Font, new Point(4, 4), Color.Gray, TextFormatFlags.NoPrefix);
         }
     }
 }
