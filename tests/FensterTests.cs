@@ -23,14 +23,15 @@ namespace ValbeNia.Tests
         [Fact]
         public void InfoZeigtLogosTexteUndLinks()
         {
-            var f = new InfoForm();
-            f.Show();
-            Assert.Equal(new[] { "240×117", "330×53" }, Hilfe.Alle<PictureBox>(f).Select(b => b.Image.Width + "×" + b.Image.Height));
-            Assert.Contains(Hilfe.Alle<Label>(f), l => l.Text == string.Join("\r\n", AppInfo.Kunde));
-            LinkLabel link = Hilfe.Alle<LinkLabel>(f).Single(l => l.Text == "www.partner.example");
-            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
-            f.Close();
+            using (var f = new InfoForm())
+            {
+                f.Show();
+                Assert.Equal(new[] { "240×117", "330×53" }, Hilfe.Alle<PictureBox>(f).Select(b => b.Image.Width + "×" + b.Image.Height));
+                Assert.Contains(Hilfe.Alle<Label>(f), l => l.Text == string.Join("\r\n", AppInfo.Kunde));
+                LinkLabel link = Hilfe.Alle<LinkLabel>(f).Single(l => l.Text == "www.partner.example");
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+            }
         }
 
         [Fact]
@@ -38,17 +39,18 @@ namespace ValbeNia.Tests
         {
             Laufzeit.Ermitteln();
             AppInfo.Protokoll("Test");
-            var f = new GrafikForm(true);
-            f.Show();
-            Label status = Hilfe.Alle<Label>(f).Single();
-            Assert.True(Hilfe.Warte(() => status.Text.StartsWith("WebView2 Stand-in 1.0.2903.40 · Software-Grafik")), status.Text);
-            var kern = Hilfe.Alle<WebView2>(f).Single().CoreWebView2;
-            Assert.Equal("edge://gpu", kern.Source);
-            Hilfe.Knopf(f, "Szene testen").PerformClick();
-            Assert.Equal(Path.Combine(AppInfo.WebFolder(Laufzeit.Aktuell), "index.html"), kern.LoadedFile);
-            Hilfe.Knopf(f, "Protokoll öffnen").PerformClick();
-            Assert.True(Hilfe.Warte(() => Hilfe.Lesen(Hilfe.StandIns).Contains("notepad " + Hilfe.Protokoll)));
-            f.Close();
+            using (var f = new GrafikForm(true))
+            {
+                f.Show();
+                Label status = Hilfe.Alle<Label>(f).Single();
+                Assert.True(Hilfe.Warte(() => status.Text.StartsWith("WebView2 Stand-in 1.0.2903.40 · Software-Grafik")), status.Text);
+                var kern = Hilfe.Alle<WebView2>(f).Single().CoreWebView2;
+                Assert.Equal("edge://gpu", kern.Source);
+                Hilfe.Knopf(f, "Szene testen").PerformClick();
+                Assert.Equal(Path.Combine(AppInfo.WebFolder(Laufzeit.Aktuell), "index.html"), kern.LoadedFile);
+                Hilfe.Knopf(f, "Protokoll öffnen").PerformClick();
+                Assert.True(Hilfe.Warte(() => Hilfe.Lesen(Hilfe.StandIns).Contains("notepad " + Hilfe.Protokoll)));
+            }
         }
     }
 }

@@ -108,7 +108,7 @@ namespace ValbeNia.Tests
             using (Process p = Hilfe.Start("mono", Path.Combine(ordner, "ValbeNia.scr") + " /s", Hilfe.Display))
                 try
                 {
-                    Assert.True(Hilfe.Warte(() => Fenster(Hilfe.Display, "Bildschirmschoner$") == 1));
+                    Assert.True(Hilfe.Warte(() => Fenster(Hilfe.Display, "^Z.+h GmbH .+ Bildschirmschoner$") == 1));
                     Assert.Contains("Fehler: TypeInitializationException", Hilfe.Lesen(Hilfe.Protokoll));
                 }
                 finally { Beenden(p); }
