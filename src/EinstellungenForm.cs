@@ -69,7 +69,7 @@ namespace ValbeNia
                     : "Zur Postleitzahl " + eingabe + " wurde kein Ort gefunden.", Text);
             };
 
-            FlowLayoutPanel knoepfe = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 14, 0, 0) };
+            FlowLayoutPanel knoepfe = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 14, 0, 0) };
             Button pruefen = Knopf(knoepfe, "Grafik prüfen");
             Button info = Knopf(knoepfe, "Info");
             Button ok = Knopf(knoepfe, "OK");
