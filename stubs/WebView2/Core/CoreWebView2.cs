@@ -15,10 +15,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2CustomSchemeRegistration { }
 
-    public class WebView2RuntimeNotFoundException : Exception
-    {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
-    }
+    public class WebView2RuntimeNotFoundException : Exception { }
 
     public class CoreWebView2EnvironmentOptions
     {

@@ -27,7 +27,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Uri Source
         {
-            get { return CoreWebView2 == null || CoreWebView2.Source == null ? null : new Uri(CoreWebView2.Source); }
             set { CoreWebView2.Navigate(value.AbsoluteUri); }
         }
 
