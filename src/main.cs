@@ -321,8 +321,8 @@ namespace ValbeNia
             // Reading Handle here creates the window, so it can be reparented before the first
             // layout.
             Native.SetParent(Handle, parent);
-            int stil = Native.GetWindowLong(Handle, -16);
-            Native.SetWindowLong(Handle, -16, (stil | 0x40000000) & int.MaxValue);
+            int stil = Native.GetWindowLong(Handle, Native.GWL_STYLE);
+            Native.SetWindowLong(Handle, Native.GWL_STYLE, (stil | Native.WS_CHILD) & ~Native.WS_POPUP);
             Anpassen();
             AppInfo.Protokoll("Vorschau: Fenster " + parent.ToInt64() + ", Größe " + Width + "×" + Height + (bild == null ? ", Bild fehlt" : ""));
             wache = new System.Windows.Forms.Timer();
