@@ -28,7 +28,7 @@ namespace ValbeNia
             Aktuell = direkt;
             if (Vollstaendig(direkt)) return direkt;
 
-            string ziel = Path.Combine(AppInfo.DataFolder(), "Laufzeit", "1.0.6.0");
+            string ziel = Path.Combine(AppInfo.DataFolder(), "Laufzeit", AppInfo.Version);
             try
             {
                 if (!Vollstaendig(ziel))

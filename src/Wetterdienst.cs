@@ -16,7 +16,7 @@ namespace ValbeNia
         /// </summary>
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         // Identifizierung gegenüber den Wetter-/Geodiensten: "<Produkt>/<Version> (+<Projektadresse>; <Kontakt>)".
-        private const string Agent = "Musterfirma-Bildschirmschoner/1.0.6.0 (+https://www.beispiel-it.example; info@beispiel-it.example)";
+        private const string Agent = "Musterfirma-Bildschirmschoner/" + AppInfo.Version + " (+https://www.beispiel-it.example; info@beispiel-it.example)";
 
         // Bright Sky (https://api.brightsky.dev) – aktuelles Wetter an der Position.
         // Rückgabe: "sonne" | "wolken" | "regen" | "gewitter" | null (nicht erreichbar).

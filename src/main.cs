@@ -213,7 +213,7 @@ namespace ValbeNia
 
             stapel.Controls.Add(Mitte(Logo("zaeh.png", 240, 117)));
             stapel.Controls.Add(Mitte(Zeile("Zäh GmbH – Bildschirmschoner", 13F, System.Drawing.FontStyle.Bold, System.Drawing.Color.Black, 2)));
-            stapel.Controls.Add(Mitte(Zeile("Version 1.0.6.0", 9.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.DimGray, 0)));
+            stapel.Controls.Add(Mitte(Zeile("Version " + AppInfo.Version, 9.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.DimGray, 0)));
             stapel.Controls.Add(Strich());
             stapel.Controls.Add(Mitte(Zeile("Entwickelt 2026 von:", 9.5F, System.Drawing.FontStyle.Bold, System.Drawing.Color.Black, 2)));
             stapel.Controls.Add(Mitte(Zeile(string.Join("\r\n", AppInfo.Entwickler), 9.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.Black, 10)));
@@ -223,9 +223,9 @@ namespace ValbeNia
             stapel.Controls.Add(Strich());
             stapel.Controls.Add(Zeile("Entwickelt für:", 9.5F, System.Drawing.FontStyle.Bold, System.Drawing.Color.Black, 4));
             stapel.Controls.Add(Zeile(string.Join("\r\n", AppInfo.Kunde), 9.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.Black, 12));
-            stapel.Controls.Add(Zeile("Dieser Bildschirmschoner ist kostenlos und darf gerne weitergegeben werden – unverändert und vollständig.", 10F, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(192, 24, 30), 6));
+            stapel.Controls.Add(Zeile(AppInfo.Kostenlos, 10F, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(192, 24, 30), 6));
             stapel.Controls.Add(Zeile("© 2026 JaltaLia / DalneLor, Max Mustermann. Name und Logo der Zäh GmbH gehören der Zäh GmbH.", 8.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.DimGray, 4));
-            stapel.Controls.Add(Zeile("Wetterdaten: Deutscher Wetterdienst (DWD), abgerufen über Bright Sky (brightsky.dev). Ortssuche: © OpenStreetMap-Mitwirkende (Nominatim, ODbL). Anzeige: Microsoft Edge WebView2. Schriften: Bangers, Barlow (SIL Open Font License).", 8.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.DimGray, 12));
+            stapel.Controls.Add(Zeile(AppInfo.Quellen, 8.5F, System.Drawing.FontStyle.Regular, System.Drawing.Color.DimGray, 12));
 
             FlowLayoutPanel links = new FlowLayoutPanel();
             links.AutoSize = true;
