@@ -103,12 +103,11 @@ namespace ValbeNia
                 cw.SetVirtualHostNameToFolderMapping(
                     "zaeh.bildschirmschoner", AppInfo.WebFolder(dir), CoreWebView2HostResourceAccessKind.Allow);
                 cw.WebMessageReceived += OnNachricht;
-                EventHandler<CoreWebView2NavigationCompletedEventArgs> np = (s, a) =>
+                cw.NavigationCompleted += (s, a) =>
                 {
                     if (!a.IsSuccess && v == view)
                         Fehler(new Exception("Die Szene wurde nicht gefunden (" + a.WebErrorStatus + ")."));
                 };
-                cw.NavigationCompleted += np;
 
                 // Other screens get "aus" so the sound is not played more than once. With the
                 // defaults this is "scr=1&ton=normal&tempo=echt&kamera=schwenk&wetter=live".
@@ -158,12 +157,11 @@ namespace ValbeNia
             }
             if (botschaft.StartsWith("nogl", StringComparison.Ordinal))
             {
-                string name = botschaft;
                 var meine = view;
                 // Reported only if this view is still current when the deferred call runs.
                 BeginInvoke((MethodInvoker)(() =>
                 {
-                    if (meine == view) Saver.KeinWebGL(name);
+                    if (meine == view) Saver.KeinWebGL(botschaft);
                 }));
             }
         }
