@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Diagnostics;
