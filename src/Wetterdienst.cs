@@ -132,17 +132,17 @@ namespace ValbeNia
         {
             // Only the first occurrence of the key counts. The pattern lets escaped quotes
             // through, and Unescape decodes them.
-            Match re = Regex.Match(json ?? "", "\"" + Regex.Escape(name) + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
-            if (!re.Success) return null;
-            return Regex.Unescape(re.Groups[1].Value);
+            Match treffer = Regex.Match(json ?? "", "\"" + Regex.Escape(name) + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+            if (!treffer.Success) return null;
+            return Regex.Unescape(treffer.Groups[1].Value);
         }
 
         private static double Zahl(string json, string name)
         {
             // Only unquoted numbers without an exponent match; a missing key gives NaN.
-            Match re = Regex.Match(json ?? "", "\"" + Regex.Escape(name) + "\"\\s*:\\s*(-?[0-9.]+)");
+            Match treffer = Regex.Match(json ?? "", "\"" + Regex.Escape(name) + "\"\\s*:\\s*(-?[0-9.]+)");
             double wert;
-            if (!re.Success || !double.TryParse(re.Groups[1].Value, NumberStyles.Float, Inv, out wert)) return double.NaN;
+            if (!treffer.Success || !double.TryParse(treffer.Groups[1].Value, NumberStyles.Float, Inv, out wert)) return double.NaN;
             return wert;
         }
     }
