@@ -127,18 +127,18 @@ namespace ValbeNia
             bar.Dock = DockStyle.Top;
             bar.AutoSize = true;
             bar.Padding = new Padding(8, 6, 8, 4);
-            Button a = new Button(); a.Text = "edge://gpu";          a.AutoSize = true;
-            Button b = new Button(); b.Text = "WebGL-2-Test";        b.AutoSize = true;
-            Button c = new Button(); c.Text = "Szene testen";       c.AutoSize = true;
-            Button d = new Button(); d.Text = "Protokoll öffnen";   d.AutoSize = true;
-            bar.Controls.Add(a); bar.Controls.Add(b); bar.Controls.Add(c); bar.Controls.Add(d);
+            Button gpu = new Button(); gpu.Text = "edge://gpu";                gpu.AutoSize = true;
+            Button webgl = new Button(); webgl.Text = "WebGL-2-Test";          webgl.AutoSize = true;
+            Button szene = new Button(); szene.Text = "Szene testen";          szene.AutoSize = true;
+            Button protokoll = new Button(); protokoll.Text = "Protokoll öffnen"; protokoll.AutoSize = true;
+            bar.Controls.Add(gpu); bar.Controls.Add(webgl); bar.Controls.Add(szene); bar.Controls.Add(protokoll);
             status = new Label(); status.AutoSize = true; status.Margin = new Padding(12, 8, 3, 3);
             status.ForeColor = System.Drawing.Color.DimGray; status.Text = "Wird geladen …";
             bar.Controls.Add(status);
-            a.Click += (s, e) => Gehe("edge://gpu");
-            b.Click += (s, e) => Gehe("https://get.webgl.org/webgl2/");
-            c.Click += (s, e) => Gehe("https://zaeh.bildschirmschoner/index.html");
-            d.Click += (s, e) =>
+            gpu.Click += (s, e) => Gehe("edge://gpu");
+            webgl.Click += (s, e) => Gehe("https://get.webgl.org/webgl2/");
+            szene.Click += (s, e) => Gehe("https://zaeh.bildschirmschoner/index.html");
+            protokoll.Click += (s, e) =>
             {
                 string log = Path.Combine(AppInfo.DataFolder(), "grafik.log");
                 try { if (File.Exists(log)) Process.Start("notepad.exe", "\"" + log + "\""); else MessageBox.Show(this, "Noch kein Protokoll vorhanden.", Text); }
