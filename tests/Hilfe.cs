@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -46,7 +47,7 @@ namespace ValbeNia.Tests
         /// <summary>umgebung: Paare "NAME=Wert" für den neuen Prozess.</summary>
         public static Process Start(string programm, string argumente, string display, params string[] umgebung)
         {
-            var info = new ProcessStartInfo(programm, argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Wurzel };
+            var info = new ProcessStartInfo(programm, argumente) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Wurzel };
             info.EnvironmentVariables["DISPLAY"] = display;
             foreach (string paar in umgebung) info.EnvironmentVariables[paar.Split('=')[0]] = paar.Substring(paar.IndexOf('=') + 1);
             Process p = Process.Start(info);
